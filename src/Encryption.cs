@@ -333,9 +333,7 @@ namespace LansaNia
                         using (var cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Read))
                             using (var writeMemoryStream = new MemoryStream())
                             {
-                                var readBuffer = memoryStream.ToArray();
-                                var read = cryptoStream.Read(readBuffer, 0, readBuffer.Length);
-                                writeMemoryStream.Write(readBuffer, 0, read);
+                                cryptoStream.CopyTo(writeMemoryStream);
                                 var decrypted = writeMemoryStream.ToArray();
                                 return decrypted;
                             }

@@ -53,7 +53,7 @@ namespace LansaNia
         private static int Shuffle(int input)
         {
             input = ShufflePart(input);
-            input = Reverse(input);
+            input = ReverseBits(input);
             input = ShufflePart(input);
 
             //special part
@@ -73,7 +73,7 @@ namespace LansaNia
         {
             var chunks = SplitChunks(input);
 
-            chunks = TheShuffle(chunks);
+            chunks = ShuffleChunks(chunks);
 
             input = ReconstructInt(chunks);
 
@@ -82,12 +82,12 @@ namespace LansaNia
 
         private static int ReconstructInt(string[] chunks)
         {
-            string finaler = "";
+            string bits = "";
             foreach (var chunk in chunks)
             {
-                finaler += chunk;
+                bits += chunk;
             }
-            int final = Convert.ToInt32(finaler, 2);
+            int final = Convert.ToInt32(bits, 2);
 
             return final;
         }
@@ -112,36 +112,36 @@ namespace LansaNia
             return chunks;
         }
 
-        private static string[] TheShuffle(string[] chunks)
+        private static string[] ShuffleChunks(string[] chunks)
         {
             //first part
-            for (int ii = 1; ii < 8; ii += 2)
+            for (int i = 1; i < 8; i += 2)
             {
-                var chars = chunks[ii].ToArray();
+                var chars = chunks[i].ToArray();
                 string temp = "";
                 temp += chars[0];
                 temp += chars[2];
                 temp += chars[1];
                 temp += chars[3];
 
-                chunks[ii] = temp;
+                chunks[i] = temp;
             }
             chunks = chunks.Reverse().ToArray();
-            string[] temper = new string[4];
-            temper[0] = chunks[0];
-            temper[1] = chunks[1];
-            temper[2] = chunks[2];
-            temper[3] = chunks[3];
+            string[] firstHalf = new string[4];
+            firstHalf[0] = chunks[0];
+            firstHalf[1] = chunks[1];
+            firstHalf[2] = chunks[2];
+            firstHalf[3] = chunks[3];
 
             chunks[0] = chunks[4];
             chunks[1] = chunks[5];
             chunks[2] = chunks[6];
             chunks[3] = chunks[7];
 
-            chunks[4] = temper[0];
-            chunks[5] = temper[1];
-            chunks[6] = temper[2];
-            chunks[7] = temper[3];
+            chunks[4] = firstHalf[0];
+            chunks[5] = firstHalf[1];
+            chunks[6] = firstHalf[2];
+            chunks[7] = firstHalf[3];
 
             //second part
             var top = new string[4];
@@ -168,16 +168,16 @@ namespace LansaNia
             chunks[7] = top[3];
 
             //third part
-            for (int ii = 1; ii < 8; ii += 2)
+            for (int i = 1; i < 8; i += 2)
             {
-                var chars = chunks[ii].ToArray();
+                var chars = chunks[i].ToArray();
                 string temp = "";
                 temp += chars[1];
                 temp += chars[0];
                 temp += chars[3];
                 temp += chars[2];
 
-                chunks[ii] = temp;
+                chunks[i] = temp;
             }
 
             return chunks;
@@ -195,24 +195,24 @@ namespace LansaNia
             input = ReconstructInt(chunks);
 
             input = UnshufflePart(input);
-            input = Reverse(input);
+            input = ReverseBits(input);
             input = UnshufflePart(input);
             return input;
         }
 
-        private static string[] TheUnshuffle(string[] chunks)
+        private static string[] UnshuffleChunks(string[] chunks)
         {
             //first part
-            for (int ii = 1; ii < 8; ii += 2)
+            for (int i = 1; i < 8; i += 2)
             {
-                var chars = chunks[ii].ToArray();
+                var chars = chunks[i].ToArray();
                 string temp = "";
                 temp += chars[1];
                 temp += chars[0];
                 temp += chars[3];
                 temp += chars[2];
 
-                chunks[ii] = temp;
+                chunks[i] = temp;
             }
             var top = new string[4];
             var bottom = new string[4];
@@ -233,33 +233,33 @@ namespace LansaNia
             chunks[3] = bottom[1];
             chunks[5] = bottom[2];
             //second part
-            string[] temper = new string[4];
-            temper[0] = chunks[0];
-            temper[1] = chunks[1];
-            temper[2] = chunks[2];
-            temper[3] = chunks[3];
+            string[] firstHalf = new string[4];
+            firstHalf[0] = chunks[0];
+            firstHalf[1] = chunks[1];
+            firstHalf[2] = chunks[2];
+            firstHalf[3] = chunks[3];
 
             chunks[0] = chunks[4];
             chunks[1] = chunks[5];
             chunks[2] = chunks[6];
             chunks[3] = chunks[7];
 
-            chunks[4] = temper[0];
-            chunks[5] = temper[1];
-            chunks[6] = temper[2];
-            chunks[7] = temper[3];
+            chunks[4] = firstHalf[0];
+            chunks[5] = firstHalf[1];
+            chunks[6] = firstHalf[2];
+            chunks[7] = firstHalf[3];
             //third part
             chunks = chunks.Reverse().ToArray();
-            for (int ii = 1; ii < 8; ii += 2)
+            for (int i = 1; i < 8; i += 2)
             {
-                var chars = chunks[ii].ToArray();
+                var chars = chunks[i].ToArray();
                 string temp = "";
                 temp += chars[0];
                 temp += chars[2];
                 temp += chars[1];
                 temp += chars[3];
 
-                chunks[ii] = temp;
+                chunks[i] = temp;
             }
 
             return chunks;
@@ -269,7 +269,7 @@ namespace LansaNia
         {
             var chunks = SplitChunks(input);
 
-            chunks = TheUnshuffle(chunks);
+            chunks = UnshuffleChunks(chunks);
 
             input = ReconstructInt(chunks);
 
@@ -278,7 +278,7 @@ namespace LansaNia
         #endregion
 
         #region Reversing
-        private static int Reverse(int input)
+        private static int ReverseBits(int input)
         {
             string output = Convert.ToString(input, 2).PadLeft(32, '0');
 
@@ -286,9 +286,9 @@ namespace LansaNia
 
             output = "";
 
-            foreach (var i in chars)
+            foreach (var bit in chars)
             {
-                output += i;
+                output += bit;
             }
 
             input = Convert.ToInt32(output, 2);

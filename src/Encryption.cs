@@ -17,11 +17,7 @@ namespace LansaNia
 
             foreach (var b in bytes)
             {
-                int input = b;
-
-                input = Shuffle(input);
-
-                shuffled.Add((byte)input);
+                shuffled.Add((byte)Shuffle(b));
             }
             bytes = shuffled.ToArray();
 
@@ -39,11 +35,7 @@ namespace LansaNia
 
             foreach (var b in bytes)
             {
-                int input = b;
-
-                input = Unshuffle(input);
-
-                unshuffled.Add((byte)input);
+                unshuffled.Add((byte)Unshuffle(b));
             }
             bytes = unshuffled.ToArray();
             return Encoding.UTF8.GetString(bytes);
@@ -58,8 +50,7 @@ namespace LansaNia
 
             //special part
             var chunks = SplitChunks(input);
-            string temp = "";
-            temp = chunks[1];
+            string temp = chunks[1];
             chunks[1] = chunks[2];
             chunks[2] = temp;
             input = ReconstructInt(chunks);
@@ -87,9 +78,7 @@ namespace LansaNia
             {
                 bits += chunk;
             }
-            int final = Convert.ToInt32(bits, 2);
-
-            return final;
+            return Convert.ToInt32(bits, 2);
         }
 
         private static string[] SplitChunks(int input)
@@ -188,8 +177,7 @@ namespace LansaNia
             input <<= 16;
 
             var chunks = SplitChunks(input);
-            string temp = "";
-            temp = chunks[1];
+            string temp = chunks[1];
             chunks[1] = chunks[2];
             chunks[2] = temp;
             input = ReconstructInt(chunks);
@@ -315,8 +303,7 @@ namespace LansaNia
                             cryptoStream.Write(data, 0, data.Length);
                         }
 
-                        var encrypted = memoryStream.ToArray();
-                        return encrypted;
+                        return memoryStream.ToArray();
                     }
             }
         }
@@ -334,8 +321,7 @@ namespace LansaNia
                             using (var writeMemoryStream = new MemoryStream())
                             {
                                 cryptoStream.CopyTo(writeMemoryStream);
-                                var decrypted = writeMemoryStream.ToArray();
-                                return decrypted;
+                                return writeMemoryStream.ToArray();
                             }
             }
         }

@@ -91,10 +91,10 @@ namespace LansaNia
             {
                 string chunk = "";
 
-                chunk += chars[(4 + ((i * 4) - 4))];
-                chunk += chars[(4 + ((i * 4) - 3))];
-                chunk += chars[(4 + ((i * 4) - 2))];
-                chunk += chars[(4 + ((i * 4) - 1))];
+                chunk += chars[i * 4];
+                chunk += chars[i * 4 + 1];
+                chunk += chars[i * 4 + 2];
+                chunk += chars[i * 4 + 3];
                 chunks[i] = chunk;
             }
 
